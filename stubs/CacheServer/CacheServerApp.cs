@@ -162,7 +162,8 @@ public static class CacheServerApp
             lock (gate)
             {
                 string key = Segment(context);
-                if (Find(locks, key)?.Token != body.Token)
+                Lease? held = Find(locks, key);
+                if (held is null || held.Token != body.Token)
                 {
                     return Error(409, "CONFLICT", "The lock is not held under that token.");
                 }
