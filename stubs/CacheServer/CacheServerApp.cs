@@ -162,8 +162,7 @@ public static class CacheServerApp
             lock (gate)
             {
                 string key = Segment(context);
-                Lease? held = Find(locks, key);
-                if (held is null || held.Token != body.Token)
+                if (HeldUnder(locks, key, body.Token) is null)
                 {
                     return Error(409, "CONFLICT", "The lock is not held under that token.");
                 }
@@ -177,8 +176,7 @@ public static class CacheServerApp
         {
             lock (gate)
             {
-                Lease? held = Find(locks, Segment(context));
-                if (held is null || held.Token != body.Token)
+                if (HeldUnder(locks, Segment(context), body.Token) is not Lease held)
                 {
                     return Error(409, "CONFLICT", "The lock is not held under that token.");
                 }
@@ -252,6 +250,14 @@ public static class CacheServerApp
         where T : Expiring
     {
         return Find(map, key) is not null && map.Remove(key);
+    }
+
+    /// <summary>
+    /// The live lease on the key when it is held under the token, else null.
+    /// </summary>
+    private static Lease? HeldUnder(Dictionary<string, Lease> locks, string key, string? token)
+    {
+        return Find(locks, key) is Lease held && held.Token == token ? held : null;
     }
 
     private static long? Expiry(long ttlMs)
