@@ -205,7 +205,7 @@ public sealed class DravonixCacheKeysClient : IDravonixCacheKeysClient
             new DravonixSdkRequest
             {
                 Method = "POST",
-                Path = $"v1/cache/invalidate",
+                Path = "v1/cache/invalidate",
                 Body = new { Pattern = pattern },
             },
             cancellationToken);
@@ -419,7 +419,7 @@ public sealed class DravonixCacheSdk : IDravonixCacheSdk
                 new DravonixSdkRequest
                 {
                     Method = "GET",
-                    Path = $"v1/cache/ping",
+                    Path = "v1/cache/ping",
                 },
                 cancellationToken).ConfigureAwait(false);
             return true;
