@@ -1,5 +1,3 @@
-using Dravonix.Sdk.Cache;
-
 namespace Dravonix.Sdk.Cache;
 
 /// <summary>

@@ -1,7 +1,7 @@
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.DependencyInjection.Extensions;
-using Dravonix.Sdk.Cache;
 using Dravonix.Sdk.Core;
+using Dravonix.Sdk.Core.Authentication;
 using Dravonix.Sdk.Core.Configuration;
 using Dravonix.Sdk.Core.Transport;
 
@@ -50,12 +50,12 @@ public static class DravonixCacheSdkServiceCollectionExtensions
     }
 
     /// <summary>
-    /// Variant that wires a custom <see cref="Dravonix.Sdk.Core.Authentication.IDravonixAccessTokenProvider"/>.
+    /// Variant that wires a custom <see cref="IDravonixAccessTokenProvider"/>.
     /// </summary>
     public static IServiceCollection AddDravonixCacheSdk(
         this IServiceCollection services,
         Action<DravonixSdkOptions> configure,
-        Dravonix.Sdk.Core.Authentication.IDravonixAccessTokenProvider tokenProvider)
+        IDravonixAccessTokenProvider tokenProvider)
     {
         ArgumentNullException.ThrowIfNull(services);
         ArgumentNullException.ThrowIfNull(configure);
